@@ -89,10 +89,10 @@ public partial class MainWindow : ThemedWindow
 
     private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Svijetla (dan) / tamna (noć) — primjena odmah, bez potvrde
+        // Svijetla / tamna — primjena odmah, bez potvrde
         if (e.Key == Key.T && Keyboard.Modifiers == ModifierKeys.Control)
         {
-            var next = App.Settings.Theme == AppTheme.Day ? AppTheme.Night : AppTheme.Day;
+            var next = App.Settings.Theme == AppTheme.Light ? AppTheme.Dark : AppTheme.Light;
             SetTheme(next);
             e.Handled = true;
             return;

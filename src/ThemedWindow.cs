@@ -26,6 +26,7 @@ public class ThemedWindow : Window
         // A resource reference, not a fixed value, so the background follows a theme change at
         // runtime.
         SetResourceReference(BackgroundProperty, "PanelBackgroundBrush");
+        SetResourceReference(ForegroundProperty, "ForegroundBrush");
 
         // Default icon for all ThemedWindows
         var src = new BitmapImage();

@@ -2,12 +2,12 @@ namespace BackupPanel.Models;
 
 public class TargetDriveItem
 {
-    public string Letter     = "";
-    public string Label      = "";
-    public string VolumeGuid = "";
-    public long   FreeBytes;
-    public long   TotalBytes;
-    public bool   IsCurrent;
+    public string Letter     { get; set; } = "";
+    public string Label      { get; set; } = "";
+    public string VolumeGuid { get; set; } = "";
+    public long   FreeBytes  { get; set; }
+    public long   TotalBytes { get; set; }
+    public bool   IsCurrent  { get; set; }
 
     /// <summary>
     /// Falls back to the bare letter when there is no label, e.g. "Data (D:)" or just "D:".
@@ -30,9 +30,9 @@ public class TargetDriveItem
 
 public class IncludeVolumeItem
 {
-    public string Letter    = "";
-    public string Label     = "";
-    public bool   IsChecked;
+    public string Letter    { get; set; } = "";
+    public string Label     { get; set; } = "";
+    public bool   IsChecked { get; set; }
 
     public string Display => string.IsNullOrEmpty(Label) ? Letter : $"{Label} ({Letter})";
 }

@@ -18,7 +18,7 @@ public static class UpdateCheckService
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            var text = await http.GetStringAsync(VersionUrl);
+            var text = await http.GetStringAsync(AppSettings.GetValue("Update", "Url", VersionUrl));
             string v = "";
             string? u = null;
             string? notes = null;

@@ -126,6 +126,21 @@ public partial class NadogradnjaView : UserControl
         RenderMarkdown(PrepareLocalNotes(File.ReadAllText(path)));
     }
 
+    /// <summary>
+    /// ReleaseNotes.md holds one block per language, each opened by a line such as "&lt;!-- HR --&gt;";
+    /// the text before the first block is common. Keeps the block of the current language (EN when
+    /// it has none), or the whole file when it has no blocks.
+    /// </summary>
+    private static string PrepareLocalNotes(string markdown)
+    {
+        var parts = System.Text.RegularExpressions.Regex.Split(markdown.Replace("\r\n", "\n"),
+            @"^<!--\s*([A-Z]{2})\s*-->\s*$", System.Text.RegularExpressions.RegexOptions.Multiline);
+        var blocks = new System.Collections.Generic.Dictionary<string, string>();
+        for (int i = 1; i + 1 < parts.Length; i += 2) blocks[parts[i]] = parts[i + 1];
+        return blocks.TryGetValue(L.CurrentCode, out var text) || blocks.TryGetValue("EN", out text)
+            ? parts[0] + text : markdown;
+    }
+
     private async void Check_Click(object sender, RoutedEventArgs e)
     {
         CheckBtn.IsEnabled = false;

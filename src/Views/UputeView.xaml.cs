@@ -250,7 +250,7 @@ public partial class UputeView : UserControl
         // theme and topic changes always show current file contents.
         var pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
         string html = Markdown.ToHtml(markdown, pipeline);
-        _webView.CoreWebView2.NavigateToString(MarkdownHtml.Build(html, "https://bp-upute.local/", screen: true));
+        _webView.CoreWebView2.NavigateToString(MarkdownHtml.Build(html, "https://bp-upute.local/", forceLight: true));
         DocumentMessage.Visibility = Visibility.Collapsed;
         BtnPdf.IsEnabled = true;
         StatusText.Text = Path.GetFileName(path);
