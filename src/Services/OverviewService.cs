@@ -75,7 +75,8 @@ public static class OverviewService
     {
         try
         {
-            string? root = settings.TargetIsUnc ? settings.TargetUncPath
+            // GetDiskFreeSpaceEx wants a trailing backslash, also on a UNC path.
+            string? root = settings.TargetIsUnc ? settings.TargetUncPath + @"\"
                 : settings.TargetDriveLetter != "" ? settings.TargetDriveLetter + @"\" : null;
             if (root == null) return;
             if (settings.TargetIsUnc)
