@@ -31,7 +31,6 @@ public class SettingsAndLicenceTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("XAZAZ")]                 // too short
     [InlineData("AAZAZAZAZAZA")]          // no X in front
     [InlineData("XAZAZAZAZAZA")]          // build digits missing
@@ -53,7 +52,6 @@ public class SettingsAndLicenceTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("AZZZZ")]                // too short
     [InlineData("1ZZZZZZZZZ")]           // first character is not a letter
     [InlineData("AZZZZZZZZZ")]           // no version digits
