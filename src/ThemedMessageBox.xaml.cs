@@ -12,8 +12,8 @@ public partial class ThemedMessageBox : ThemedWindow
     private readonly bool _isYesNo;
 
     /// <summary>
-    /// Stays OK if the window is closed without a button or Escape, e.g. through the title bar
-    /// close box.
+    /// Closing the window without a button or Escape, e.g. through the title bar close box, gives
+    /// OK for a lone OK button and the second button's answer otherwise.
     /// </summary>
     public MessageBoxResult Result { get; private set; } = MessageBoxResult.OK;
 
@@ -35,6 +35,8 @@ public partial class ThemedMessageBox : ThemedWindow
         // YesNoCancel shows only two buttons, so Cancel can never come back from it; Escape and
         // the second button both give No.
         _isYesNo = buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel;
+        if (buttons != MessageBoxButton.OK)
+            Result = _isYesNo ? MessageBoxResult.No : MessageBoxResult.Cancel;
 
         // Button text
         if (buttons == MessageBoxButton.OKCancel)

@@ -20,6 +20,7 @@ public static class JobStatusService
                 try { return p.StartTime; }
                 catch { return DateTime.Now; }
             }).Min();
+            procs.ForEach(p => p.Dispose());
             return true;
         }
         catch { return false; }

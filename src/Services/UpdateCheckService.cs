@@ -85,7 +85,12 @@ public static class UpdateCheckService
             }
             return true;
         }
-        catch { return false; }
+        catch
+        {
+            // Prekinuto skidanje ne ostavlja krnji installer koji bi RunPendingUpdate pokrenuo.
+            try { if (SetupPath() is { } setup) File.Delete(setup); } catch { }
+            return false;
+        }
     }
 
     /// <summary>

@@ -281,9 +281,18 @@ public static class VersionService
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            var p = System.Diagnostics.Process.Start(psi);
+            using var p = System.Diagnostics.Process.Start(psi);
             if (p is null) { error = "wbadmin se nije pokrenuo"; return false; }
-            p.WaitForExit(120_000);
+            // Izlaz se čita dok radi, inače pun pipe zaustavi wbadmin.
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            if (!p.WaitForExit(120_000))
+            {
+                p.Kill(true);
+                error = "wbadmin nije završio u 2 minute";
+                AppLogger.Log("Verzije", $"delete {args} → timeout");
+                return false;
+            }
             if (p.ExitCode != 0)
             {
                 error = $"wbadmin exit code {p.ExitCode}";

@@ -40,7 +40,9 @@ public static class WebView2RuntimeService
                 try
                 {
                     using var key = root.OpenSubKey(keyPath);
-                    if (key?.GetValue("pv") is string version && !string.IsNullOrWhiteSpace(version))
+                    // An uninstalled runtime can leave "0.0.0.0" behind.
+                    if (key?.GetValue("pv") is string version && !string.IsNullOrWhiteSpace(version)
+                        && version != "0.0.0.0")
                         return version;
                 }
                 catch { }

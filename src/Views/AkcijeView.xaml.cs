@@ -49,7 +49,8 @@ public partial class AkcijeView : UserControl
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _timer.Tick += async (_, _) => await RefreshAsync();
         Loaded += async (_, _) => { _timer.Start(); await RefreshAsync(); };
-        Unloaded += (_, _) => { _timer.Stop(); StopStream(); };
+        // The stream closed here is opened again for the same job on the next Loaded.
+        Unloaded += (_, _) => { _timer.Stop(); StopStream(); _streamedForJob = null; };
     }
 
     private static Localization L => Localization.Instance;
@@ -187,7 +188,7 @@ public partial class AkcijeView : UserControl
                 _streamConfirmed = false; // kraj streama: engine više nije potvrđen
             }));
         // A failed start leaves _stream null; _streamedForJob is already set, so it is not retried
-        // for this job.
+        // for this job while the view stays loaded.
         if (_stream == null) StatusOutput.Text = L["Akc_StreamFail"];
     }
 

@@ -22,13 +22,13 @@ namespace BackupPanel.Views
         {
             InitializeComponent();
 
-            Localization.Instance.PropertyChanged += Localization_Changed;
             // Localization.Instance outlives the view, so its handler would keep this control
-            // alive after it leaves the tree.
+            // alive after it leaves the tree; Loaded attaches it again.
             Unloaded += (_, _) => Localization.Instance.PropertyChanged -= Localization_Changed;
 
             Loaded += async (_, _) =>
             {
+                Localization.Instance.PropertyChanged += Localization_Changed;
                 // This has to be set before RefreshAsync, which returns early while it is false.
                 // Until then it also keeps the SelectedIndex values set in XAML from triggering
                 // Filter_Changed and a load.
@@ -172,7 +172,7 @@ namespace BackupPanel.Views
             2 => e.Kind == BackupLogKind.Canceled,
             3 => e.Kind == BackupLogKind.Failed,
             // Attention = warnings and errors: what needs looking at.
-            4 => e.Level is <= 3 || e.Kind is BackupLogKind.Failed or BackupLogKind.Canceled,
+            4 => e.Level is >= 1 and <= 3 || e.Kind is BackupLogKind.Failed or BackupLogKind.Canceled,
             _ => true,
         };
 

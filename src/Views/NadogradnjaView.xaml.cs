@@ -24,16 +24,20 @@ public partial class NadogradnjaView : UserControl
     {
         InitializeComponent();
         InstalledText.Text = BuildInfo.GetBuildNumber();
-        ThemeManager.Instance.ThemeChanged += Theme_Changed;
         // Unsubscribing here stops the theme singleton from holding this view alive and calling
-        // into a disposed browser.
+        // into a disposed browser; Loaded subscribes again.
         Unloaded += (_, _) =>
         {
             ThemeManager.Instance.ThemeChanged -= Theme_Changed;
+            if (_webView != null) WebHost.Children.Remove(_webView);
             _webView?.Dispose();
             _webView = null;
         };
-        Loaded += async (_, _) => await InitAsync();
+        Loaded += async (_, _) =>
+        {
+            ThemeManager.Instance.ThemeChanged += Theme_Changed;
+            await InitAsync();
+        };
     }
 
     private async System.Threading.Tasks.Task InitAsync()
@@ -49,14 +53,31 @@ public partial class NadogradnjaView : UserControl
         // Loaded builds a fresh one.
         if (_webView == null)
         {
-            _webView = new Microsoft.Web.WebView2.Wpf.WebView2();
-            WebHost.Children.Add(_webView);
+            var webView = _webView = new Microsoft.Web.WebView2.Wpf.WebView2();
+            WebHost.Children.Add(webView);
             var userData = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "BackupPanel", "WebView2Data-Novosti");
             // A dedicated user-data folder keeps this browser's profile apart from other WebView2
             // instances in the app.
-            var env = await CoreWebView2Environment.CreateAsync(null, userData);
-            await _webView.EnsureCoreWebView2Async(env);
+            try
+            {
+                var env = await CoreWebView2Environment.CreateAsync(null, userData);
+                await webView.EnsureCoreWebView2Async(env);
+            }
+            // Unloaded during the awaits has disposed this browser, so its start may fail; the
+            // next Loaded builds a new one. Any other failed start is dropped and shown.
+            catch (Exception ex) when (_webView == webView)
+            {
+                AppLogger.Log("Nadogradnja", "WebView2: " + ex.Message);
+                WebHost.Children.Remove(webView);
+                webView.Dispose();
+                _webView = null;
+                WebMessage.Text = ex.Message;
+                WebMessage.Visibility = Visibility.Visible;
+                return;
+            }
+            catch { }
+            if (_webView != webView) return;
             _webView.CoreWebView2.NavigationStarting += Navigation_Starting;
             ApplyScheme();
         }

@@ -18,11 +18,15 @@ namespace BackupPanel.Views
         public RasporedView()
         {
             InitializeComponent();
-            Localization.Instance.PropertyChanged += Localization_Changed;
             // This is a singleton that outlives the view; without this the
             // subscriptions (and UI state it references) leak on every tab trip.
+            // Loaded attaches the handler again.
             Unloaded += (_, _) => Localization.Instance.PropertyChanged -= Localization_Changed;
-            Loaded += async (_, _) => await RefreshAsync();
+            Loaded += async (_, _) =>
+            {
+                Localization.Instance.PropertyChanged += Localization_Changed;
+                await RefreshAsync();
+            };
         }
 
         private static Localization L => Localization.Instance;

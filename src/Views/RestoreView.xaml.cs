@@ -62,9 +62,12 @@ public partial class RestoreView : UserControl
             _versions = versions;
             TargetText.Text = !string.IsNullOrEmpty(display) ? display :
                               !string.IsNullOrEmpty(target) ? target : L["Ver_NoTarget"];
+            // Keep the user's current selection across refreshes (the new list holds new objects,
+            // so it is found again by folder), and select the first row only when nothing is
+            // selected yet.
+            var selected = SelectedVersion?.FolderPath;
             VersionsGrid.ItemsSource = _versions;
-            // Keep the user's current selection across refreshes, and select the first row only
-            // when nothing is selected yet.
+            VersionsGrid.SelectedItem = _versions.FirstOrDefault(v => v.FolderPath == selected);
             if (_versions.Count > 0 && VersionsGrid.SelectedIndex < 0)
                 VersionsGrid.SelectedIndex = 0;
             // This is still needed when selection doesn't change, because the target text and the

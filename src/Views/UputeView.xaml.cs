@@ -35,18 +35,23 @@ public partial class UputeView : UserControl
     public UputeView()
     {
         InitializeComponent();
-        Localization.Instance.PropertyChanged += Localization_Changed;
-        ThemeManagerRef.Instance.ThemeChanged += Theme_Changed;
-        // Detaches from the shared singletons so they do not keep this view alive, and disposes
-        // the browser; EnsureViewerAsync creates a new one if the view is shown again.
+        // Detaches from the shared singletons so they do not keep this view alive, and removes and
+        // disposes the browser; Loaded attaches again and EnsureViewerAsync creates a new browser
+        // if the view is shown again.
         Unloaded += (_, _) =>
         {
             Localization.Instance.PropertyChanged -= Localization_Changed;
             ThemeManagerRef.Instance.ThemeChanged -= Theme_Changed;
+            if (_webView != null) BrowserHost.Children.Remove(_webView);
             _webView?.Dispose();
             _webView = null;
         };
-        Loaded += async (_, _) => await InitializeAsync();
+        Loaded += async (_, _) =>
+        {
+            Localization.Instance.PropertyChanged += Localization_Changed;
+            ThemeManagerRef.Instance.ThemeChanged += Theme_Changed;
+            await InitializeAsync();
+        };
     }
 
     private static Localization L => Localization.Instance;
@@ -125,26 +130,39 @@ public partial class UputeView : UserControl
     }
 
     /// <summary>
-    /// Creates the browser once and keeps it for the life of the view. The control is inserted at
-    /// index 0 so later children of BrowserHost draw above it.
+    /// Creates the browser once and keeps it for the life of the view; one that fails to start is
+    /// dropped, so the next call tries again. The control is inserted at index 0 so later children
+    /// of BrowserHost draw above it.
     /// </summary>
     private async Task EnsureViewerAsync()
     {
         if (_webView != null)
             return;
 
-        _webView = new WebView2();
-        BrowserHost.Children.Insert(0, _webView);
+        var webView = _webView = new WebView2();
+        BrowserHost.Children.Insert(0, webView);
 
         // A fixed per-user data folder under LocalApplicationData, created before the environment,
         // so browser state is kept between runs.
         var userData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "BackupPanel", "WebView2Data");
-        Directory.CreateDirectory(userData);
-
-        var env = await CoreWebView2Environment.CreateAsync(null, userData, null);
-        await _webView.EnsureCoreWebView2Async(env);
+        try
+        {
+            Directory.CreateDirectory(userData);
+            var env = await CoreWebView2Environment.CreateAsync(null, userData, null);
+            await webView.EnsureCoreWebView2Async(env);
+        }
+        catch
+        {
+            BrowserHost.Children.Remove(webView);
+            webView.Dispose();
+            if (_webView == webView) _webView = null;
+            throw;
+        }
+        // Unloaded during the awaits has disposed this browser; the next Loaded builds a new one.
+        if (_webView != webView)
+            return;
         ApplyBrowserTheme();
 
         // Serves the guide folder under a virtual https host so relative links and images in the
@@ -276,6 +294,7 @@ public partial class UputeView : UserControl
         {
             DocumentMessage.Text = L["Upt_WebViewMissing"];
             DocumentMessage.Visibility = Visibility.Visible;
+            BtnOpenMarkdown.IsEnabled = false;
             BtnPdf.IsEnabled = false;
             return;
         }

@@ -60,6 +60,24 @@ public class VersionsAndGuidesTests
     }
 
     [Fact]
+    public void DeleteWaitsForAWbadminThatWritesMoreThanAPipeHolds()
+    {
+        var bin = Directory.CreateTempSubdirectory("bp-bin-").FullName;
+        var wbadmin = Path.Combine(bin, "wbadmin");
+        File.WriteAllText(wbadmin, "#!/bin/sh\nyes 'Deleting backup version' | head -n 20000\nexit 0\n");
+        File.SetUnixFileMode(wbadmin, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            var started = DateTime.Now;
+            Assert.True(VersionService.DeleteOldest("D:", out var error), error);
+            Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(60));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public async Task UpdateCheckReadsTheVersionFileFromTheConfiguredAddress()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -90,6 +108,33 @@ public class VersionsAndGuidesTests
             Assert.Null(await UpdateCheckService.FetchAsync());
         }
         finally { AppSettings.DeleteValue("Update", "Url"); }
+    }
+
+    [Fact]
+    public async Task ADownloadCutShortLeavesNoInstallerBehind()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        var serving = Task.Run(async () =>
+        {
+            using var client = await server.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(
+                "HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n" + new string('x', 1000)));
+        });
+        try
+        {
+            Assert.False(await UpdateCheckService.DownloadAsync($"http://127.0.0.1:{port}/setup.exe"));
+            await serving;
+            Assert.False(UpdateCheckService.IsUpdateDownloaded());
+        }
+        finally
+        {
+            server.Stop();
+            UpdateCheckService.ClearPendingUpdate();
+        }
     }
 
     [Fact]
