@@ -44,7 +44,9 @@ public static class BackupJobService
                 RedirectStandardError = true,
             };
             using var p = Process.Start(psi)!;
-            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // stderr se čita usporedno, da pun pipe ne zaustavi wbadmin dok se čeka stdout.
+            var errors = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEnd() + errors.Result;
             p.WaitForExit(60_000);
 
             using var ts = new TaskService();

@@ -66,8 +66,9 @@ public partial class NadogradnjaView : UserControl
             }
             // Unloaded during the awaits has disposed this browser, so its start may fail; the
             // next Loaded builds a new one. Any other failed start is dropped and shown.
-            catch (Exception ex) when (_webView == webView)
+            catch (Exception ex)
             {
+                if (_webView != webView) return;
                 AppLogger.Log("Nadogradnja", "WebView2: " + ex.Message);
                 WebHost.Children.Remove(webView);
                 webView.Dispose();
@@ -76,7 +77,6 @@ public partial class NadogradnjaView : UserControl
                 WebMessage.Visibility = Visibility.Visible;
                 return;
             }
-            catch { }
             if (_webView != webView) return;
             _webView.CoreWebView2.NavigationStarting += Navigation_Starting;
             ApplyScheme();
