@@ -93,7 +93,7 @@ public partial class ThemedMessageBox : ThemedWindow
 
     private void SetIcon(MessageBoxImage icon)
     {
-        string? uri = icon switch
+        string? iconName = icon switch
         {
             MessageBoxImage.Error => "msg_error",
             MessageBoxImage.Question => "msg_question",
@@ -102,11 +102,11 @@ public partial class ThemedMessageBox : ThemedWindow
             _ => null
         };
 
-        if (uri != null)
+        if (iconName != null)
         {
             // The name maps to an .ico under Resources in this assembly; a missing resource fails
             // when the image loads, not here.
-            var src = new BitmapImage(new Uri($"pack://application:,,,/Resources/{uri}.ico"));
+            var src = new BitmapImage(new Uri($"pack://application:,,,/Resources/{iconName}.ico"));
             // Frozen so the bitmap cannot be changed after it is assigned to the image.
             src.Freeze();
             IconImage.Source = src;

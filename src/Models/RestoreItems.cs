@@ -13,14 +13,14 @@ public class TargetDriveItem
     /// Falls back to the bare letter when there is no label, e.g. "Data (D:)" or just "D:".
     /// </summary>
     public string Display => string.IsNullOrEmpty(Label) ? Letter : $"{Label} ({Letter})";
-    public string FreeText  => OverviewServiceFormat(FreeBytes);
-    public string TotalText => OverviewServiceFormat(TotalBytes);
+    public string FreeText  => FormatSize(FreeBytes);
+    public string TotalText => FormatSize(TotalBytes);
 
     /// <summary>
     /// Binary units: 1_099_511_627_776 is 1024^4 and 1_073_741_824 is 1024^3, so 1_610_612_736
     /// bytes shows as "1.5 GB"; anything under 1 GiB, including zero, is shown in MB.
     /// </summary>
-    private static string OverviewServiceFormat(long b)
+    private static string FormatSize(long b)
     {
         if (b >= 1_099_511_627_776) return $"{b / 1_099_511_627_776.0:0.##} TB";
         if (b >= 1_073_741_824)     return $"{b / 1_073_741_824.0:0.#} GB";

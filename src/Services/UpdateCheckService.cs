@@ -19,24 +19,22 @@ public static class UpdateCheckService
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             var text = await http.GetStringAsync(AppSettings.GetValue("Update", "Url", VersionUrl));
-            string v = "";
-            string? u = null;
-            string? notes = null;
+            string version = "";
+            string? url = null;
             var sb = new System.Text.StringBuilder();
             bool inNotes = false;
             foreach (var raw in text.Replace("\r\n", "\n").Split('\n'))
             {
                 var line = raw.TrimEnd();
                 if (inNotes) { sb.AppendLine(raw); continue; }
-                if (line.StartsWith("version=")) v = line["version=".Length..].Trim();
-                else if (line.StartsWith("url=")) u = line["url=".Length..].Trim();
+                if (line.StartsWith("version=")) version = line["version=".Length..].Trim();
+                else if (line.StartsWith("url=")) url = line["url=".Length..].Trim();
                 else if (line.TrimStart().StartsWith("---"))
                 {
                     inNotes = true;
                 }
             }
-            notes = sb.ToString().Trim();
-            return new UpdateInfo(v, u, notes);
+            return new UpdateInfo(version, url, sb.ToString().Trim());
         }
         catch { return null; }
     }

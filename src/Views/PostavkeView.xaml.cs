@@ -212,7 +212,7 @@ namespace BackupPanel.Views
             _settings.IncludeVolumes = includes;
             _settings.VssCopy = RbVssCopy.IsChecked == true;
 
-            string formatted = BackupSettingsService.BuildArguments(_settings, target);
+            string arguments = BackupSettingsService.BuildArguments(_settings, target);
 
             // The whole view is disabled while saving or starting, so a second click cannot run
             // this again. The finally block re-enables it on every return path, including the
@@ -220,7 +220,7 @@ namespace BackupPanel.Views
             IsEnabled = false;
             try
             {
-                if (!BackupSettingsService.SaveArguments(formatted, out string error))
+                if (!BackupSettingsService.SaveArguments(arguments, out string error))
                 {
                     ThemedMessageBox.Show(window, error, L["Pos_SaveFail"], MessageBoxButton.OK, MessageBoxImage.Error, false);
                     return;

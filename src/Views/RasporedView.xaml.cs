@@ -153,9 +153,9 @@ namespace BackupPanel.Views
             }
             if (RbWeekly.IsChecked == true)
             {
-                var checked_days = _days.Where(d => d.IsChecked).Select(d => d.Display).ToList();
-                SummaryText.Text = checked_days.Count > 0
-                    ? L["Ras_WeeklySummary"] + " " + TimeBox.Text + " — " + string.Join(", ", checked_days)
+                var checkedDays = _days.Where(d => d.IsChecked).Select(d => d.Display).ToList();
+                SummaryText.Text = checkedDays.Count > 0
+                    ? L["Ras_WeeklySummary"] + " " + TimeBox.Text + " — " + string.Join(", ", checkedDays)
                     : L["Ras_WeeklySummary"] + " " + TimeBox.Text + " — " + L["Ras_NoDays"];
             }
             else

@@ -11,7 +11,6 @@ using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
 using BackupPanel.Models;
 using BackupPanel.Services;
-using ThemeManagerRef = BackupPanel.Services.ThemeManager;
 
 namespace BackupPanel.Views;
 
@@ -41,7 +40,7 @@ public partial class UputeView : UserControl
         Unloaded += (_, _) =>
         {
             Localization.Instance.PropertyChanged -= Localization_Changed;
-            ThemeManagerRef.Instance.ThemeChanged -= Theme_Changed;
+            ThemeManager.Instance.ThemeChanged -= Theme_Changed;
             if (_webView != null) BrowserHost.Children.Remove(_webView);
             _webView?.Dispose();
             _webView = null;
@@ -49,7 +48,7 @@ public partial class UputeView : UserControl
         Loaded += async (_, _) =>
         {
             Localization.Instance.PropertyChanged += Localization_Changed;
-            ThemeManagerRef.Instance.ThemeChanged += Theme_Changed;
+            ThemeManager.Instance.ThemeChanged += Theme_Changed;
             await InitializeAsync();
         };
     }
