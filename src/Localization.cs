@@ -92,14 +92,14 @@ public class Localization : INotifyPropertyChanged
             if (trimmed.StartsWith('#'))
             {
                 var comment = trimmed[1..].Trim();
-                if (comment.StartsWith("Code:", System.StringComparison.OrdinalIgnoreCase))
+                if (comment.StartsWith("Code:", StringComparison.OrdinalIgnoreCase))
                 {
                     // Skips the five characters of "Code:"; a later Code line overrides an earlier
                     // one.
                     info.Code = comment[5..].Trim();
                     hasCode = true;
                 }
-                else if (comment.StartsWith("Name:", System.StringComparison.OrdinalIgnoreCase))
+                else if (comment.StartsWith("Name:", StringComparison.OrdinalIgnoreCase))
                 {
                     info.Name = comment[5..].Trim();
                 }

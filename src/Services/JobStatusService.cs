@@ -86,7 +86,7 @@ public static class JobStatusService
         error = "";
         try
         {
-            BackupPanel.Models.OverviewSnapshot snapshot = OverviewService.Load();
+            OverviewSnapshot snapshot = OverviewService.Load();
             EngineInfo engine = GetEngineInfo();
 
             if (!CanRecover(snapshot, engine))
@@ -112,7 +112,7 @@ public static class JobStatusService
     }
 
     /// <summary>Kriterij oporavka — svi uvjeti moraju vrijediti, inače se ne dira ništa.</summary>
-    public static bool CanRecover(BackupPanel.Models.OverviewSnapshot snapshot, EngineInfo engine) =>
+    public static bool CanRecover(OverviewSnapshot snapshot, EngineInfo engine) =>
         engine.QuerySucceeded && engine.EngineAlive && !snapshot.JobRunning
         && !engine.ClientAlive
         && engine.EngineStart is { } start && start < DateTime.Now.AddSeconds(-90)

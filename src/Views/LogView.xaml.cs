@@ -92,7 +92,7 @@ namespace BackupPanel.Views
         {
             if (!_loaded) return;
             // A wider range has to go back to the log; the outcome filter is local.
-            if (sender == (object)RangeCombo) await RefreshAsync();
+            if (sender == RangeCombo) await RefreshAsync();
             else ApplyFilters();
         }
 
@@ -111,7 +111,7 @@ namespace BackupPanel.Views
                     0 => DateTime.Now.AddDays(-1),
                     1 => DateTime.Now.AddDays(-7),
                     2 => DateTime.Now.AddDays(-30),
-                    _ => (DateTime?)null                          // all
+                    _ => null                          // all
                 };
 
                 // The log is read off the UI thread. The await resumes on it, so _entries and the

@@ -113,7 +113,6 @@ public partial class RestoreView : UserControl
     private void UpdateDetails()
     {
         var version = SelectedVersion;
-        var volume = SelectedVolume;
         var selected = version != null;
         EmptyText.Visibility = selected ? Visibility.Collapsed : Visibility.Visible;
         VersionDetails.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
