@@ -67,10 +67,10 @@ public partial class AkcijeView : UserControl
             // runs back on the dispatcher.
             var (snap, eng) = await Task.Run(() => (OverviewService.Load(), JobStatusService.GetEngineInfo()));
 
-            // Posao radi: po state.json ILI engine živ uz potvrđen stream.
+            // Posao radi: po zadatku ILI engine živ uz potvrđen stream.
             bool active = snap.JobRunning || (_streamConfirmed && eng.EngineAlive);
             var now = DateTime.Now;
-            // Klijent pokrenut posle poslednjeg posla iz state.json: posao je pokrenut,
+            // Klijent pokrenut posle poslednjeg posla iz zadatka: posao je pokrenut,
             // a stanje za njega još ne zna.
             bool launched = !active && eng.ClientAlive
                 && (snap.LastJobStart == null || eng.ClientStart > snap.LastJobStart);
@@ -257,7 +257,7 @@ public partial class AkcijeView : UserControl
             return;
         }
         StatusOutput.Text = ""; // izlaz prethodnog posla se briše
-        // Keeps the state at "starting" for 90 s even if neither client nor state file shows the
+        // Keeps the state at "starting" for 90 s even if neither client nor task shows the
         // job yet.
         _startingUntil = DateTime.Now.AddSeconds(90);
         // The pause gives the launched process time to appear before the status is read.
