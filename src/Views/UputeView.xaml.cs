@@ -298,8 +298,17 @@ public partial class UputeView : UserControl
             return;
         }
 
-        await EnsureViewerAsync();
-        await RenderDocumentAsync();
+        try
+        {
+            await EnsureViewerAsync();
+            await RenderDocumentAsync();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Log("Upute", "Topic: " + ex.Message);
+            DocumentMessage.Text = ex.Message;
+            DocumentMessage.Visibility = Visibility.Visible;
+        }
     }
 
     private async void RunChecks_Click(object sender, RoutedEventArgs e) => await LoadChecksAsync();
